@@ -1,0 +1,10 @@
+namespace AlriRio
+{
+    public class AppVersion
+    {
+        public int RevitVersion { get; set; }
+        public string ApplicationVersion { get; set; }
+
+        public string DownloadUpdateUrl { get; set; }
+    }
+}
