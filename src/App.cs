@@ -24,7 +24,7 @@ namespace AlriRio
         public static string AppBuild = "";
         public static string RegKey = "";
 
-        public static String CheckUpdate = "https://updates.example/public/software/revit/update.xml";
+        public static String CheckUpdate = Environment.GetEnvironmentVariable("NORREVIA_UPDATE_URL") ?? "https://updates.example/public/software/revit/update.xml";
         public Result OnStartup(UIControlledApplication a)
         {
             try
