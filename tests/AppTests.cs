@@ -32,7 +32,7 @@ namespace AlriRio.Tests
             string work = NewFolder();
             Install(work, "2024", "1.0.0");
 
-            string output = Run("mono", $"\"{Path.Combine(Bin, "example.exe")}\" 2024", work, $"http://127.0.0.1:{FreePort()}/update.xml");
+            string output = Host(work, $"http://127.0.0.1:{FreePort()}/update.xml");
 
             Assert.Contains("NorreviaFamilyCreator OnStartup: plug-in 1.0.0, Revit 2024", output);
             Assert.Contains("NorreviaFamilyCreator OnShutdown: plug-in 1.0.0, Revit 2024", output);
@@ -58,7 +58,7 @@ namespace AlriRio.Tests
             var server = new FileServer(served, prefix);
 
             string output;
-            try { output = Run("mono", $"\"{Path.Combine(Bin, "example.exe")}\" 2024", work, prefix + "update.xml"); }
+            try { output = Host(work, prefix + "update.xml"); }
             finally { server.Stop(); }
 
             Assert.Contains("NorreviaFamilyCreator OnStartup: plug-in 1.1.0, Revit 2024", output);
@@ -72,6 +72,8 @@ namespace AlriRio.Tests
                 Assert.False(Directory.Exists(Path.Combine(work, Addins, revit)), revit);
             }
         }
+
+        private static string Host(string work, string updateUrl) => Run("mono", $"\"{Path.Combine(Bin, "example.exe")}\" 2024", work, updateUrl);
 
         private static void Install(string work, string revit, string version)
         {
