@@ -31,7 +31,6 @@ namespace AlriRio
             {
                 _dllLocation = Path.Combine(_dllLocation, a.ControlledApplication.VersionNumber);
                 _fullPath = Path.Combine(_dllLocation, dllName + ".dll");
-                AppBuild = AssemblyName.GetAssemblyName(_fullPath).Version.ToString(3);
                 RevitVersion = a.ControlledApplication.VersionNumber;
                 string temp = Path.Combine(Path.GetTempPath(), dllName);
                 string tempDll = dllName + Guid.NewGuid().ToString() + ".dll";
@@ -45,6 +44,7 @@ namespace AlriRio
                     Directory.CreateDirectory(temp);
                 }
                 DownloadUpdate();
+                AppBuild = AssemblyName.GetAssemblyName(_fullPath).Version.ToString(3);
             }
             catch
             {

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using UpdateServer;
 using Xunit;
 
@@ -43,7 +44,7 @@ namespace AlriRio.Tests
         {
             string work = NewFolder();
             Install(work, "2025", "1.0.0");
-            Install(work, "2024", "1.0.0");
+            Install(work, "2023", "1.0.0");
             Install(work, "2022", "1.1.0");
             Install(work, "2021", "1.1.0");
             string served = NewFolder();
@@ -65,7 +66,7 @@ namespace AlriRio.Tests
             foreach (string revit in new[] { "2024", "2023" })
             {
                 Assert.True(File.Exists(Path.Combine(work, Addins, revit, "AlriRio.addin")), revit);
-                Assert.True(File.Exists(Path.Combine(work, Plugins, revit, "NorreviaFamilyCreator.dll")), revit);
+                Assert.Equal("1.1.0", AssemblyName.GetAssemblyName(Path.Combine(work, Plugins, revit, "NorreviaFamilyCreator.dll")).Version.ToString(3));
             }
             foreach (string revit in new[] { "2025", "2022", "2021" })
             {
