@@ -52,14 +52,14 @@ namespace AlriRio
             }
             File.Copy(_fullPath, _fullTempPath);
 
-            Loadassembly(a, "OnStartup");
+            LoadAssembly(a, "OnStartup");
             return Result.Succeeded;
         }
         public Result OnShutdown(UIControlledApplication a)
         {
             try
             {
-                Loadassembly(a, "OnShutdown");
+                LoadAssembly(a, "OnShutdown");
             }
             catch
             {
@@ -67,7 +67,7 @@ namespace AlriRio
             }
             return Result.Succeeded;
         }
-        private void Loadassembly(UIControlledApplication a, string method)
+        private void LoadAssembly(UIControlledApplication a, string method)
         {
             var dll = Assembly.LoadFrom(
                     _fullTempPath);
