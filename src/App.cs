@@ -74,11 +74,9 @@ namespace AlriRio
             Type classType = dll.GetType(
                           "NorreviaFamilyCreator.App");
             MethodInfo m = classType.GetMethod(method);
-            m.GetParameters();
-            object ApplicationType = Activator.CreateInstance(
+            object application = Activator.CreateInstance(
                         classType);
-            object[] args = new object[] { a };
-            m.Invoke(ApplicationType, args);
+            m.Invoke(application, new object[] { a });
         }
 
         private void DownloadUpdate()
