@@ -88,8 +88,8 @@ namespace AlriRio
                     webClient.Timeout = 5000;
                     string res = webClient.DownloadString(new Uri(CheckUpdate));
                     XmlSerializer serializer = new XmlSerializer(typeof(List<AppVersion>));
-                    XmlReader stream = XmlReader.Create(new StringReader(res));
-                    List<AppVersion> appVer = serializer.Deserialize(stream) as List<AppVersion>;
+                    XmlReader reader = XmlReader.Create(new StringReader(res));
+                    List<AppVersion> appVer = serializer.Deserialize(reader) as List<AppVersion>;
                     foreach (AppVersion v in appVer)
                     {
 
